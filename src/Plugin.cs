@@ -23,6 +23,7 @@ namespace LanviLin
         internal static Dictionary<string, Sprite> S = new Dictionary<string, Sprite>();
         internal static ManualLogSource Log;
         internal static ConfigEntry<bool> Enabled, NumbersInOrb, MoveKeyHints, MapPanel;
+        internal static ConfigEntry<int> DragThreshold;
         internal static ConfigEntry<float> QuickGap, QuickY, OrbSize, StripBottom, HotbarSlot, KeyHintsX, KeyHintsY,
             StatusScale, FoodSpacing, MessageX, MessageY, BottomScale, MapOffsetY, MapOffsetX, BuildPanelOpenY;
 
@@ -88,11 +89,14 @@ namespace LanviLin
                 "Slide the minimap and its panel toward the right screen edge (+) or away from it (-), in pixels.");
             MapPanel = Config.Bind("Skin", "MapPanel", true,
                 "Glass panel behind the minimap with the status effects stacked under it.");
+            DragThreshold = Config.Bind("Skin", "DragThreshold", 0,
+                "Mouse movement in pixels before a click turns into a drag (0 = 2.5% of the screen height, at least 8).");
             // Every section is bound before the Enabled check, so the config file lists all
             // settings even while the skin is off.
             Windows.Bind(Config);
             Slots.Bind(Config);
             Compass.Bind(Config);
+            BuildSlots.Bind(Config);
 
             if (!Enabled.Value)
             {
@@ -114,6 +118,7 @@ namespace LanviLin
             SafePatch.Apply(harmony, typeof(Patches), msg => Logger.LogWarning(msg), null);
             SafePatch.Apply(harmony, typeof(WindowPatches), msg => Logger.LogWarning(msg), null);
             SafePatch.Apply(harmony, typeof(SlotPatches), msg => Logger.LogWarning(msg), null);
+            SafePatch.Apply(harmony, typeof(BuildSlotPatches), msg => Logger.LogWarning(msg), null);
             Log.LogInfo("LanviLin 0.3.4 loaded (" + S.Count + " sprites).");
         }
 
