@@ -122,6 +122,8 @@ namespace Example
             s.Messages.m_messageIcon = Pic(Ui("icon", stack, new Vector2(32f, 32f)), "message_icon");
 
             s.Minimap = s.Game<Minimap>("Minimap", s.Canvas, Vector2.zero);
+            s.Minimap.GetComponent<RectTransform>().anchorMin = Vector2.zero;
+            s.Minimap.GetComponent<RectTransform>().anchorMax = Vector2.one;
             s.Minimap.m_smallRoot = Stretch("small", s.Minimap.transform).gameObject;
             s.MapHolder = Ui("MapHolder", s.Minimap.m_smallRoot.transform, new Vector2(200f, 200f), new Vector2(-40f, -40f), Vector2.one, Vector2.one);
             Pic(s.MapHolder, "minimap_bkg");

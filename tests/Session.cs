@@ -86,6 +86,15 @@ namespace LanviLin.Tests
             return null;
         }
         public RectTransform Rect(string name, Transform under = null) => Find(name, under) as RectTransform;
+        public T Get<T>(string name, Transform under = null) where T : Component => Find(name, under).GetComponent<T>();
+        public int CountNamed(string name, Transform under = null)
+        {
+            int n = 0;
+            foreach (var t in (under ?? Scene.Canvas).GetComponentsInChildren<Transform>(true))
+                if (t.name == name) n++;
+            return n;
+        }
+        public bool Active(string name) => Find(name).gameObject.activeSelf;
 
         public void Dispose() => Console.SetOut(m_out);
     }
