@@ -55,7 +55,7 @@ namespace LanviLin
                 }
                 textRect.anchorMin = textRect.anchorMax = new Vector2(0f, 0.5f);
                 textRect.pivot = new Vector2(0f, 0.5f);
-                textRect.anchoredPosition = new Vector2(iconShift, 0f);
+                if (root != textRect) textRect.anchoredPosition = new Vector2(iconShift, 0f);
                 // Fixed 640x60 box; with wrapping on and overflow allowed, a long message wraps
                 // within the 640 px width and runs past the 60 px height instead of being cut.
                 textRect.sizeDelta = new Vector2(640f, 60f);
