@@ -25,7 +25,6 @@ namespace UnityEngine
         public IEnumerator GetEnumerator() => Children().GetEnumerator();
 
         // The flag does not matter here: local values are kept either way.
-        public void SetParent(Transform p) => SetParent(p, true);
         public void SetParent(Transform p, bool worldPositionStays)
         {
             if (m_parent != null) m_parent.m_children.Remove(this);
