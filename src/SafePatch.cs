@@ -32,7 +32,8 @@ namespace LanviLin
             {
                 var infos = HarmonyMethodExtensions.GetFromMethod(method);
                 if (infos == null || infos.Count == 0) continue;
-                var attr = HarmonyMethod.Merge(infos);          // declaring type / method name / priority / order
+                // The method's attributes over its class's, which may name the shared target type.
+                var attr = HarmonyMethod.Merge(HarmonyMethodExtensions.GetFromType(patchClass)).Merge(HarmonyMethod.Merge(infos));
                 bool prefix = method.GetCustomAttribute<HarmonyPrefix>() != null;
                 bool postfix = method.GetCustomAttribute<HarmonyPostfix>() != null;
                 bool finalizer = method.GetCustomAttribute<HarmonyFinalizer>() != null;

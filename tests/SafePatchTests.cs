@@ -12,6 +12,7 @@ namespace LanviLin.Tests
         public class Target
         {
             [MethodImpl(MethodImplOptions.NoInlining)] public int Fine() => 1;
+            [MethodImpl(MethodImplOptions.NoInlining)] public int Typed() => 1;
             public void Over(int a) { }
             public void Over(string a) { }
         }
@@ -28,6 +29,14 @@ namespace LanviLin.Tests
             static void Over() { }
         }
 
+        // The target type named once on the class, the method name on the method.
+        [HarmonyPatch(typeof(Target))]
+        static class TypedPatches
+        {
+            [HarmonyPatch("Typed"), HarmonyPostfix]
+            static void Typed(ref int __result) { __result = 3; }
+        }
+
         [Fact]
         public void ApplyPatchesWhatItFindsAndCountsAndWarnsAboutTheRest()
         {
@@ -37,6 +46,8 @@ namespace LanviLin.Tests
             {
                 Assert.Equal(2, SafePatch.Apply(harmony, typeof(TargetPatches), warnings.Add));
                 Assert.Equal(2, new Target().Fine());
+                Assert.Equal(0, SafePatch.Apply(harmony, typeof(TypedPatches), warnings.Add));
+                Assert.Equal(3, new Target().Typed());
                 Assert.Equal(new[]
                 {
                     "TargetPatches: Target.Gone not found (game update?) - Gone is OFF.",
