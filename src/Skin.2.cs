@@ -56,6 +56,7 @@ namespace LanviLin
             s_strip = s_mapPanel = null; s_foodRow = null;
             s_zone = null; s_day = s_ringLine = null;
             s_hb = s_quick = null;
+            s_buildOpen = s_buildStyled = s_buildHudHomeSet = false;
             Windows.Reset();
             Slots.Reset();
             Compass.Reset();
@@ -155,7 +156,7 @@ namespace LanviLin
                 {
                     RectTransform b = hud.m_buildHud.GetComponent<RectTransform>();
                     if (b != null) Plugin.Anchor(b, new Vector2(.5f, 0), new Vector2(.5f, 0),
-                        new Vector2(0, bottom + s_space + 44));
+                        new Vector2(0, bottom + s_space * sc + 44));
                 }
                 if (Plugin.MoveKeyHints.Value && KeyHints.instance != null)
                 {

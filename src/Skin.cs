@@ -89,6 +89,7 @@ namespace LanviLin
             // ring texts again.
             s_quickLooked = false; s_lastDay = -1; s_lastLevel = int.MinValue; s_lastRing = int.MinValue;
             s_quickRt = null; s_quickFrames = s_quickMoved = 0; s_zNext = 0;
+            s_buildOpen = s_buildStyled = s_buildHudHomeSet = false;
             // Level -1 and a stamp 100 s in the past keep the zone bar hidden until fresh data is
             // read.
             s_zLevelV = -1; s_zStampV = -100f;
@@ -185,7 +186,7 @@ namespace LanviLin
                     RectTransform ph = hud.m_buildHud.GetComponent<RectTransform>();
                     if (ph != null)
                         Plugin.Anchor(ph, new Vector2(0.5f, 0f), new Vector2(0.5f, 0f),
-                            new Vector2(0f, stripBottom + space + 44f));
+                            new Vector2(0f, stripBottom + space * sc + 44f));
                 }
                 // Key hints go to the lower-right corner at the configured offset.
                 if (Plugin.MoveKeyHints.Value && KeyHints.instance != null)

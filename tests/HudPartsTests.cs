@@ -27,7 +27,7 @@ namespace LanviLin.Tests
                 Assert.Equal("selection_mask", s.SpriteOf(s.Get<UnityEngine.UI.Image>("selected", s.Find("PieceSelection"))));
                 s.Scene.Hud.m_buildUi.SetActive(false);
                 s.Run(1);
-                Assert.Equal(new Vector2(0f, 140f), panel.anchoredPosition);
+                Assert.Equal(new Vector2(0f, 128.8f), panel.anchoredPosition);
                 Assert.Equal(1f, fade().alpha);
                 s.Scene.Hud.m_buildUi.SetActive(true);
                 s.Run(1);

@@ -25,7 +25,7 @@ namespace LanviLin.Tests
                 Assert.Equal(0f, s.Scene.Hud.m_healthBarRoot.GetComponent<CanvasGroup>().alpha);
                 Assert.Equal(0f, s.Scene.Hud.m_staminaBar2Root.GetComponent<CanvasGroup>().alpha);
                 Assert.Equal(root, s.Scene.Hud.m_gpRoot.parent);
-                Assert.Equal(new Vector2(0f, 140f), s.Scene.Hud.m_buildHud.GetComponent<RectTransform>().anchoredPosition);
+                Assert.Equal(new Vector2(0f, 128.8f), s.Scene.Hud.m_buildHud.GetComponent<RectTransform>().anchoredPosition);
                 Assert.Equal(new Vector2(-30f, 124f), KeyHints.instance.GetComponent<RectTransform>().anchoredPosition);
                 // Align measured the 8 slots (cell 50, pitch 56, scale 0.8): row -156.8 .. 196.8.
                 Assert.Contains("LanviLin aligned to slots: centre y 62.4, slot 40x40, row -156.8..196.8", s.Log);
@@ -134,6 +134,8 @@ namespace LanviLin.Tests
             using (var s = new Session())
             {
                 s.Run(3);
+                s.Scene.Hud.m_buildUi.SetActive(true);
+                s.Run(1);
                 Object.Destroy(s.Scene.Canvas.gameObject);
                 Scene again = Scene.Build().Activate();
                 s.Run(3);
@@ -143,6 +145,11 @@ namespace LanviLin.Tests
                 Assert.Equal(2, s.Count("LanviLin aligned to slots"));
                 Assert.Equal("VH_Strip", again.Hud.m_rootObject.transform.GetChild(0).name);
                 Assert.Equal(0.7f, s.Get<Image>("liquid", s.Find("VH_Health", again.Canvas)).fillAmount, 3);
+                // The new build menu is restyled and moves its panel, though the old one was open.
+                again.Hud.m_buildUi.SetActive(true);
+                s.Run(1);
+                Assert.Equal(2, s.Count("(BuildMenu.open)"));
+                Assert.Equal(new Vector2(0f, 70f), again.Hud.m_buildHud.GetComponent<RectTransform>().anchoredPosition);
             }
         }
     }
