@@ -119,7 +119,7 @@ namespace LanviLin
             SafePatch.Apply(harmony, typeof(WindowPatches), msg => Logger.LogWarning(msg), null);
             SafePatch.Apply(harmony, typeof(SlotPatches), msg => Logger.LogWarning(msg), null);
             SafePatch.Apply(harmony, typeof(BuildSlotPatches), msg => Logger.LogWarning(msg), null);
-            Log.LogInfo("LanviLin 0.3.4 loaded (" + S.Count + " sprites).");
+            Log.LogInfo("LanviLin " + Version + " loaded (" + S.Count + " sprites).");
         }
 
         // Runs every frame from Unity's LateUpdate; see Skin.LateTick.
