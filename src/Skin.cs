@@ -80,10 +80,9 @@ namespace LanviLin
         }
         internal static void Reset()
         {
-            bool b = false;
             // Also clears the zone bar and map panel, which are declared further down, then resets
             // the helper classes.
-            s_mapBuilt = s_built = b; s_hp = s_eitr = null; s_zone = null; s_stam = null; s_foodRow = null; s_mapPanel = null; s_strip = null;
+            s_mapBuilt = s_built = false; s_hp = s_eitr = null; s_zone = null; s_stam = null; s_foodRow = null; s_mapPanel = null; s_strip = null;
             s_day = s_ringLine = null; s_newQuick = s_quick = null; s_hb = null; s_aligned = false; s_foodPlaced = false;
             // Sentinels that match no real value, so the next TickMap writes the day, zone and
             // ring texts again.
