@@ -341,15 +341,15 @@ namespace LanviLin
                 RectTransform barRt = s_hb.GetComponent<RectTransform>();
                 RectTransform cont  = s_hb.transform.GetChild(0) as RectTransform;
                 if (cont == null) return;
-                float scW = Plugin.Sc;
+                float sc = Plugin.Sc;
                 // Turns the container's local position into its centre, adding (0.5 - pivot) times
                 // its size, then scales it into the bar's anchored space. A container with pivot y
                 // 0 and height 56 at position 0 gives a centre 28 units up.
-                float barY = barRt.anchoredPosition.y + (cont.localPosition.y + (0.5f - cont.pivot.y) * cont.rect.height) * scW;
-                float cx   = barRt.anchoredPosition.x + (cont.localPosition.x + (0.5f - cont.pivot.x) * cont.rect.width) * scW;
-                float ch   = cont.rect.height * scW;
-                float cw   = cont.rect.width * scW;
-                float sp = s_space * scW;
+                float barY = barRt.anchoredPosition.y + (cont.localPosition.y + (0.5f - cont.pivot.y) * cont.rect.height) * sc;
+                float cx   = barRt.anchoredPosition.x + (cont.localPosition.x + (0.5f - cont.pivot.x) * cont.rect.width) * sc;
+                float ch   = cont.rect.height * sc;
+                float cw   = cont.rect.width * sc;
+                float sp = s_space * sc;
                 float left  = cx - cw / 2f;
                 // Seven slot pitches plus one cell width: pitch 56, cell 50 and centre 0 give left
                 // -25 and right 417.
@@ -378,8 +378,8 @@ namespace LanviLin
                     // exists.
                     RectTransform row = Plugin.Rt("VH_FoodRow", s_strip.parent,
                         new Vector2(1f, 1f), new Vector2(1f, 1f),
-                        new Vector2(-32f, -400f), new Vector2(rowW, ch / scW));
-                    row.localScale = Vector3.one * scW;
+                        new Vector2(-32f, -400f), new Vector2(rowW, ch / sc));
+                    row.localScale = Vector3.one * sc;
                     s_foodRow = row;
                     // Measured row left edge and centre height, kept for LateTick's quick-bar
                     // placement.
@@ -449,8 +449,8 @@ namespace LanviLin
             if (rt == null) return;
             // Each child is counted as a slot, at least one, so an empty bar still gets a width.
             int n = Mathf.Max(1, s_quick.transform.childCount);
-            float scW = Plugin.Sc;
-            float slot = (s_quick.m_elementSpace > 0 ? s_quick.m_elementSpace : s_space) * scW;
+            float sc = Plugin.Sc;
+            float slot = (s_quick.m_elementSpace > 0 ? s_quick.m_elementSpace : s_space) * sc;
             float orb = Plugin.OrbPx();
             // Mirrors the gap on the health orb's side, then steps back n slots: row left -25, orb
             // 100, gap 10, 8 slots of 56 give -25 - 14 - 122 - 12 - 10 - 448 = -631.
@@ -460,12 +460,12 @@ namespace LanviLin
             var cell = s_quick.transform.childCount > 0 ? s_quick.transform.GetChild(0) as RectTransform : null;
             // Offset of the first cell's centre from the bar's origin, so the cells rather than
             // the bar line up with the hotbar row centre.
-            if (cell != null) offY = (cell.localPosition.y + (0.5f - cell.pivot.y) * cell.rect.height) * scW;
+            if (cell != null) offY = (cell.localPosition.y + (0.5f - cell.pivot.y) * cell.rect.height) * sc;
             Vector2 want = new Vector2(left + slot / 2f, s_rowCy - offY + Plugin.QuickY.Value);
             // Something may move the bar back; put it where we want it whenever
             // it is off.
             bool off = !(rt.anchorMin == s_quickAnchor && rt.anchorMax == s_quickAnchor && rt.pivot == s_quickPivot)
-                || (rt.anchoredPosition - want).sqrMagnitude > 0.01f || Mathf.Abs(rt.localScale.x - scW) > 0.0005f;
+                || (rt.anchoredPosition - want).sqrMagnitude > 0.01f || Mathf.Abs(rt.localScale.x - sc) > 0.0005f;
             // Counts for the first 600 frames only, then logs once how often the bar had to be put
             // back.
             if (s_quickFrames < 600)
@@ -479,7 +479,7 @@ namespace LanviLin
             if (!off) return;
             // Only runs when off, so a bar already in place is not written to every frame.
             rt.anchorMax = rt.anchorMin = s_quickAnchor; rt.pivot = s_quickPivot;
-            rt.anchoredPosition = want; rt.localScale = Vector3.one * scW;
+            rt.anchoredPosition = want; rt.localScale = Vector3.one * sc;
         }
 
         private static int s_lastDay = -1, s_lastLevel = int.MinValue, s_lastRing = int.MinValue;
