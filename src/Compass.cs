@@ -500,7 +500,7 @@ namespace LanviLin
                     // no glyph toggle falls back to the toggle of its type.
                     if (own)
                     {
-                        BepInEx.Configuration.ConfigEntry<bool> tog = null;
+                        ConfigEntry<bool> tog = null;
                         Sprite ms = pin.m_icon;
                         // The sprite's glyph toggle wins, and a pin without one falls back to its
                         // type toggle. A pin with neither toggle is shown.
@@ -558,9 +558,9 @@ namespace LanviLin
                         m.Icon.color = col;
                         // Players always show a distance; other markers only within NearLabel,
                         // default 80 m.
-                        bool near1 = dist <= label || isPlayer;
-                        m.Dist.enabled = near1;
-                        if (near1)
+                        bool labeled = dist <= label || isPlayer;
+                        m.Dist.enabled = labeled;
+                        if (labeled)
                         {
                             int d = Mathf.RoundToInt(dist);
                             // The label is only rewritten when the whole-metre value changes.
